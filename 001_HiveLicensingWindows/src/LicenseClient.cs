@@ -39,6 +39,17 @@ public sealed class LicenseClient : IDisposable
         _started = _clock(); Directory.CreateDirectory(folder); _cachePath = Path.Combine(folder, "lease.dat");
     }
 
+    /// <summary>
+    /// The product's client: this computer's hardware id, probed again on each authentication, the
+    /// device key, the official verification key, the License Manager and a per-user cache.
+    /// </summary>
+    public LicenseClient(string applicationId) : this(applicationId, HardwareIdentity.GetId(), CreateKey(applicationId), ReadAuthorityKey(),
+        new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(ManagerUrl), Timeout = TimeSpan.FromSeconds(30) },
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Hive", "Licensing", applicationId),
+        hardwareProbe: HardwareIdentity.GetId)
+    {
+    }
+
     private static ECDsa CreateKey(string applicationId)
     {
         var name = "Hive.Licensing.v1." + applicationId;
