@@ -45,6 +45,20 @@ public class ServiceTests
         finally { File.Delete(path); }
     }
 
+    [Fact]
+    public void RejectLinks_refuses_a_folder_below_a_link()
+    {
+        var target = Directory.CreateTempSubdirectory("hive-target-");
+        string link = target.FullName + "-link";
+        Directory.CreateSymbolicLink(link, target.FullName);
+        try
+        {
+            ServiceFiles.RejectLinks(target.FullName);
+            Assert.Throws<InvalidDataException>(() => ServiceFiles.RejectLinks(Path.Combine(link, "service")));
+        }
+        finally { Directory.Delete(link); target.Delete(); }
+    }
+
     static async Task<List<string>> Switch(bool confirmed, bool startFails = false)
     {
         var steps = new List<string>();
