@@ -27,8 +27,7 @@ public static class ServiceUpdateTrust
         if (manifest.ExpiresAt <= now)
             throw new InvalidDataException("The VPN service update metadata has expired.");
         if (!Version.TryParse(manifest.Version, out _) || manifest.Size <= 0 || string.IsNullOrWhiteSpace(manifest.FileName)
-            || manifest.FileName != Path.GetFileName(manifest.FileName) || manifest.FileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-            || manifest.FileName.Contains('\\') || manifest.FileName.StartsWith('.'))
+            || manifest.FileName != Path.GetFileName(manifest.FileName) || manifest.FileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || manifest.FileName.StartsWith('.'))
             throw new InvalidDataException("The VPN service update metadata is invalid.");
     }
 

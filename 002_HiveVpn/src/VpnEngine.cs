@@ -41,7 +41,7 @@ public sealed class VpnEngine : IVpnEngine
                 return;
             }
             var text = VpnConfiguration.Build(descriptor, privateKey);
-            ServiceFiles.SecureDirectory(ServiceFiles.Data);
+            ServiceFiles.RejectLinks(ServiceFiles.Data);
             await ServiceFiles.WriteProtected(TunnelConfiguration, Encoding.UTF8.GetBytes(text));
             await Run(WireGuard, "/installtunnelservice", TunnelConfiguration);
         }
