@@ -24,6 +24,7 @@ public sealed class MainWindow : Window
     private readonly Button _connect = new() { Content = "Connect VPN" };
     private readonly Button _disconnect = new() { Content = "Disconnect" };
     private readonly Button _diagnostics = new() { Content = "Diagnostics" };
+    private readonly Button _update = new() { Content = "Update VPN service" };
     private readonly Button _coordination = new() { Content = "Site coordination" };
     private readonly Button _license = new() { Content = "License" };
     private DeviceInfo? _me;
@@ -40,7 +41,7 @@ public sealed class MainWindow : Window
         root.Children.Add(new TextBlock { Text = "Hive Gateway", FontSize = 27, FontWeight = FontWeights.SemiBold });
         root.Children.Add(_identity); root.Children.Add(_service); root.Children.Add(_sitesLabel); root.Children.Add(_sites);
         var actions = new WrapPanel { Margin = new Thickness(0, 18, 0, 0) };
-        foreach (var button in new[] { _connect, _disconnect, _diagnostics, _coordination, _license })
+        foreach (var button in new[] { _connect, _disconnect, _diagnostics, _update, _coordination, _license })
         {
             button.Padding = new Thickness(14, 10, 14, 10); button.Margin = new Thickness(0, 0, 10, 10); actions.Children.Add(button);
         }
@@ -54,6 +55,7 @@ public sealed class MainWindow : Window
         });
         _disconnect.Click += async (_, _) => await Busy(async () => _message.Text = (await VpnService.Disconnect()).Message);
         _diagnostics.Click += async (_, _) => await Busy(Diagnose);
+        _update.Click += async (_, _) => await Busy(async () => _message.Text = (await VpnService.Update()).Message);
         _coordination.Click += (_, _) =>
         {
             var site = _me?.Role == DeviceRole.Gateway ? _me : _sites.SelectedItem as DeviceInfo;
@@ -117,7 +119,7 @@ public sealed class MainWindow : Window
     private async Task Busy(Func<Task> action)
     {
         if (_busy) return;
-        _busy = true; _connect.IsEnabled = _disconnect.IsEnabled = _diagnostics.IsEnabled = _coordination.IsEnabled = false;
+        _busy = true; _connect.IsEnabled = _disconnect.IsEnabled = _diagnostics.IsEnabled = _update.IsEnabled = _coordination.IsEnabled = false;
         try { await action(); }
         catch (Exception exception) { _message.Text = exception.Message; }
         finally
@@ -126,7 +128,7 @@ public sealed class MainWindow : Window
             _service.Text = status is null
                 ? "The VPN service is not running. Set it up from the Hive Gateway installer."
                 : $"VPN service {status.Version}: {status.Message}";
-            _busy = false; _disconnect.IsEnabled = _diagnostics.IsEnabled = true;
+            _busy = false; _disconnect.IsEnabled = _diagnostics.IsEnabled = _update.IsEnabled = true;
             _connect.IsEnabled = _coordination.IsEnabled = _me is not null;
         }
     }

@@ -13,6 +13,8 @@ public static class VpnService
 
     public static Task<BrokerResponse> Disconnect() => Call(new BrokerRequest("disconnect"));
 
+    public static Task<BrokerResponse> Update() => Call(new BrokerRequest("update"));
+
     public static Task<BrokerResponse> Diagnostics() => Call(new BrokerRequest("diagnostics"));
 
     private static async Task<BrokerResponse> Call(BrokerRequest request)
