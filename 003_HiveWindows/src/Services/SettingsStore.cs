@@ -13,7 +13,6 @@ public sealed class SettingsStore
 {
     private sealed record DeviceIdentity(string? DeviceId, string? Token, string? PrivateKey);
 
-    public string Path { get; }
     public string DeviceId { get; } = "";
     public string Token { get; } = "";
     public string PrivateKey { get; } = "";
@@ -21,10 +20,10 @@ public sealed class SettingsStore
 
     public SettingsStore(string? profile)
     {
-        Path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Hive", "Gateway",
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Hive", "Gateway",
             string.IsNullOrEmpty(profile) ? "device.json" : "device-" + profile + ".json");
-        if (!File.Exists(Path)) return;
-        var saved = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllBytes(Path), Json.Options);
+        if (!File.Exists(path)) return;
+        var saved = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllBytes(path), Json.Options);
         DeviceId = saved?.DeviceId ?? ""; Token = saved?.Token ?? ""; PrivateKey = saved?.PrivateKey ?? "";
     }
 }
