@@ -76,6 +76,9 @@ public class BrokerTests
     }
 
     [Fact]
+    public async Task Status_is_null_when_the_service_is_not_running() => Assert.Null(await BrokerClient.TryStatus());
+
+    [Fact]
     public async Task Connect_checks_the_license_before_the_cloud()
     {
         var source = new FakeSource();

@@ -31,7 +31,7 @@ public static class BrokerClient
         }
         catch (Exception exception) when (exception is
                                               IOException or Win32Exception or InvalidOperationException or
-                                              UnauthorizedAccessException or OperationCanceledException)
+                                              UnauthorizedAccessException or OperationCanceledException or TimeoutException)
         {
             return null;
         }

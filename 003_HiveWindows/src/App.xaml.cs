@@ -48,7 +48,7 @@ public partial class App : Application
         // Profile names are limited to 40 letters, digits or hyphens; an empty value passes and is
         // handed on as empty.
         if (profileArgumentValue is { Length: > 40 } || profileArgumentValue?.Any(c => !char.IsLetterOrDigit(c) && c != '-') == true)
-            throw new ArgumentException("Profile names may contain only letters, digits and hyphens.");
+        { MessageBox.Show("Profile names may contain only letters, digits and hyphens.", "Hive Gateway"); Shutdown(1); return; }
         // Keeps the app alive while the licence dialog is the only window; closing it would
         // otherwise end the process.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
