@@ -144,18 +144,18 @@ public sealed class InstallerWindow : Window
         var script = $$"""
         $ErrorActionPreference = 'Stop'
         Wait-Process -Id {{Environment.ProcessId}} -ErrorAction SilentlyContinue
-        $target = {{PQ(directory)}}
+        $target = {{PowerShellLiteral(directory)}}
         $expected = Join-Path ([Environment]::GetFolderPath('LocalApplicationData')) 'Programs\Hive Gateway'
         if ([IO.Path]::GetFullPath($target) -ne [IO.Path]::GetFullPath($expected)) { throw 'Invalid uninstall directory' }
-        Remove-Item -LiteralPath {{PQ(executable)}} -Force
+        Remove-Item -LiteralPath {{PowerShellLiteral(executable)}} -Force
         if ((Get-ChildItem -LiteralPath $target -Force | Measure-Object).Count -eq 0) { Remove-Item -LiteralPath $target }
-        $shortcutFolder = {{PQ(programs)}}
+        $shortcutFolder = {{PowerShellLiteral(programs)}}
         $shortcut = Join-Path $shortcutFolder 'Hive Gateway.lnk'
         if (Test-Path -LiteralPath $shortcut) { Remove-Item -LiteralPath $shortcut }
         if ((Get-ChildItem -LiteralPath $shortcutFolder -Force | Measure-Object).Count -eq 0) { Remove-Item -LiteralPath $shortcutFolder }
         Remove-Item -LiteralPath 'HKCU:\{{UninstallKey}}'
         $runKey = Get-Item -LiteralPath 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Run' -ErrorAction SilentlyContinue
-        if ($runKey -and $runKey.GetValue('HiveGateway') -eq ('"' + {{PQ(executable)}} + '" --startup')) { $runKey.DeleteValue('HiveGateway', $false) }
+        if ($runKey -and $runKey.GetValue('HiveGateway') -eq ('"' + {{PowerShellLiteral(executable)}} + '" --startup')) { $runKey.DeleteValue('HiveGateway', $false) }
         """;
         var info = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"WindowsPowerShell\v1.0\powershell.exe")) { UseShellExecute = false, CreateNoWindow = true };
         // -EncodedCommand takes Base64 of UTF-16LE text, which is what Encoding.Unicode produces.
@@ -169,5 +169,5 @@ public sealed class InstallerWindow : Window
     /// Produces a PowerShell single-quoted literal, where a quote is escaped by doubling it, so
     /// O'Neil becomes 'O''Neil'. Every path placed into the script goes through this.
     /// </summary>
-    internal static string PQ(string text) => "'" + text.Replace("'", "''") + "'";
+    internal static string PowerShellLiteral(string text) => "'" + text.Replace("'", "''") + "'";
 }
