@@ -17,7 +17,7 @@ public sealed class InstallerWindow : Window
 {
     internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SyteRo.HiveGateway";
     private readonly TextBlock _status = new() { Text = "Ready to install.", Foreground = Brushes.DimGray, Margin = new(0, 18, 0, 0) };
-    private readonly CheckBox _wireGuard = new() { Content = "Set up VPN service (one-time Windows administrator approval)", IsChecked = true, Margin = new(0, 18, 0, 0) };
+    private readonly CheckBox _vpnService = new() { Content = "Set up VPN service (one-time Windows administrator approval)", IsChecked = true, Margin = new(0, 18, 0, 0) };
     private readonly Button _install = new() { Content = "Install Hive Gateway", Margin = new(0, 24, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
 
     internal static string InstallFolder =>
@@ -37,7 +37,7 @@ public sealed class InstallerWindow : Window
         panel.Children.Add(new TextBlock { Text = "Install Hive Gateway", FontSize = 27, FontWeight = FontWeights.SemiBold, Margin = new(0, 22, 0, 0) });
         panel.Children.Add(new TextBlock { Text = "PLC VPN access, automatic discovery and attended remote support for Windows 10/11.", Foreground = Brushes.DimGray, Margin = new(0, 12, 0, 0), FontSize = 14 });
         panel.Children.Add(new TextBlock { Text = $"Install location\n{InstallFolder}", Margin = new(0, 18, 0, 0), Foreground = Brushes.DimGray, FontSize = 11 });
-        panel.Children.Add(_wireGuard);
+        panel.Children.Add(_vpnService);
         _install.Style = (Style)FindResource("Primary");
         panel.Children.Add(_install);
         panel.Children.Add(_status);
@@ -57,7 +57,7 @@ public sealed class InstallerWindow : Window
             _install.IsEnabled = false;
             try
             {
-                if (_wireGuard.IsChecked == true)
+                if (_vpnService.IsChecked == true)
                 {
                     _status.Text = "Approve Windows service setup once. Daily use runs normally.";
                     // If VPN setup throws, the application copy is skipped.
