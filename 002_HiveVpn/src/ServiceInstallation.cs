@@ -152,7 +152,7 @@ public static class ServiceInstallation
             await Stop();
             try
             {
-                System.IO.File.Copy(tempBinary, target, true); ServiceFiles.ProtectFile(target, true);
+                File.Copy(tempBinary, target, true); ServiceFiles.ProtectFile(target, true);
                 // The copy is hashed again because this is the file the service will run.
                 await ServiceUpdateTrust.VerifyFile(manifest, target);
                 // The registration is written under a random name and then moved, so
@@ -160,7 +160,7 @@ public static class ServiceInstallation
                 var registration = Path.Combine(ServiceFiles.Data, Guid.NewGuid().ToString("N") + ".json");
                 await using (var file = new FileStream(registration, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     await System.Text.Json.JsonSerializer.SerializeAsync(file, new ServiceRegistration(ownerSid));
-                ServiceFiles.ProtectFile(registration); System.IO.File.Move(registration, ServiceFiles.RegistrationPath, true);
+                ServiceFiles.ProtectFile(registration); File.Move(registration, ServiceFiles.RegistrationPath, true);
                 if (installedPath == null) await Sc("create", "HiveGatewayVpn", "binPath=", "\"" + target + "\"", "start=", "auto", "obj=", "LocalSystem", "DisplayName=", "Hive Gateway VPN");
                 else await Sc("config", "HiveGatewayVpn", "binPath=", "\"" + target + "\"", "start=", "auto", "obj=", "LocalSystem");
                 await Sc("description", "HiveGatewayVpn", "Manages approved Hive PLC VPN connections for the registered Windows account.");

@@ -19,7 +19,7 @@ public sealed class CoordinationWindow : Window
         _client = client; _site = site; _ownId = ownId;
         Title = $"Hive site coordination — {site.Name}"; Width = 760; Height = 730; MinWidth = 550; MinHeight = 500;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        var stack = new StackPanel { Margin = new Thickness(24) }; var scroll = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; Content = scroll;
+        var stack = new StackPanel { Margin = new Thickness(24) }; Content = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         stack.Children.Add(new TextBlock { Text = site.Name, FontSize = 24, FontWeight = FontWeights.SemiBold });
         stack.Children.Add(new TextBlock { Text = "See who is helping, share notes and reserve maintenance time. Reservations coordinate work; they do not block other authorized VPN connections.", Margin = new Thickness(0,12,0,16) });
         var refresh = new Button { Content = "Refresh site activity", HorizontalAlignment = HorizontalAlignment.Left };
